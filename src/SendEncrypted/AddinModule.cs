@@ -10,6 +10,7 @@ using Win32Util;
 using Microsoft.Win32;
 using Microsoft.Office.Interop.Outlook;
 using Microsoft.Office.Interop.Word;
+using Office = Microsoft.Office.Core;
 using System.Xml.Serialization;
 using System.Resources;
 using System.Reflection;
