@@ -239,7 +239,8 @@ namespace SendEncrypted
 
 		public Microsoft.Office.Interop.Outlook._Application OutlookApp
 		{
-			get { return (this.HostApplication as Microsoft.Office.Interop.Outlook._Application); }
+			// In Word (WordMail) the document being edited is the mail, and its item knows Outlook.
+			get { return (this.HostApplication as Microsoft.Office.Interop.Outlook._Application) ?? ((Microsoft.Office.Interop.Outlook._MailItem)WordApp.ActiveDocument.MailEnvelope.Item).Application; }
 		}
 
         private void OnRibbonButtonClick(object sender, IRibbonControl control, bool pressed)
@@ -381,7 +382,7 @@ namespace SendEncrypted
                         
                         if (n == 6)
                         {
-                            LogThis.Log.LogThis("Setting x-header", LogThis.eloglevel.error);
+                            LogThis.Log.LogThis("Setting x-header", LogThis.eloglevel.info);
                             SetHeader(Mail.MAPIOBJECT, XHeaderString, "Yes");
                             Mail.Send();
                         }
@@ -579,16 +580,15 @@ namespace SendEncrypted
 			_adxRibbonGroup1.Caption = riboongGroupString;
 			Bitmap button16 = resourceManager.GetObject("send_button_16") as Bitmap;
 			Bitmap button32 = resourceManager.GetObject("send_button_32") as Bitmap;
-			// The 32-pixel bitmap goes to the 16-pixel command-bar list, and the 16-pixel bitmap
-			// to the ribbon list. Images are appended after index 0, which is the one the buttons
-			// use.
+			// The 32-pixel bitmap goes to the ribbon list and the 16-pixel bitmap to the
+			// command-bar list, each in place of image 0, which is the one the buttons use.
 			if (button32 != null)
 			{
-				_imageList2.Images.Add(button32);
+				_imageList1.Images[0] = button32;
 			}
 			if (button16 != null)
 			{
-				_imageList1.Images.Add(button16);
+				_imageList2.Images[0] = button16;
 			}            
 		}
         
@@ -638,18 +638,18 @@ namespace SendEncrypted
 						if (insp.EditorType == OlEditorType.olEditorHTML | insp.EditorType == OlEditorType.olEditorText)
 						{
 							adxOlInspectorCommandBar2.Visible = false;
-							adxCommandBarButton1.Visible = true;
+							_adxCommandBarButton1.Visible = true;
 						}
 						else
 						{
 							adxOlInspectorCommandBar2.Visible = true;
-							adxCommandBarButton1.Visible = false;
+							_adxCommandBarButton1.Visible = false;
 						}
 					}
 					else
 					{
 						adxOlInspectorCommandBar2.Visible = false;
-						adxCommandBarButton1.Visible = false;
+						_adxCommandBarButton1.Visible = false;
 					}
 				}
 			}
