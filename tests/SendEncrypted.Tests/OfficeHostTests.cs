@@ -78,6 +78,7 @@ public class OfficeHostTests
         string log = File.ReadAllText(LogFile);
         Assert.Contains("SendEncrypted: Initializing Send Encrypt Add-in", log);
         Assert.Contains("Outlook version: 12.0", log);
+        Assert.Equal(Environment.Is64BitProcess, log.Contains("Outlook x64"));
     }
 
     [Theory]
