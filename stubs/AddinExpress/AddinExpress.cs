@@ -151,6 +151,8 @@ namespace AddinExpress.MSO
         public ADXOfficeHostApp HostType { get; private set; }
         public string HostVersion { get; private set; }
         public int HostMajorVersion { get { return int.Parse(HostVersion.Split('.')[0]); } }
+        /// <summary>Office 2007 and later show the ribbon; earlier versions the inspector's command bars.</summary>
+        public bool HasRibbon { get { return HostMajorVersion >= 12; } }
         public ADXHostBitness HostBitness { get { return Environment.Is64BitProcess ? ADXHostBitness.ohb64bit : ADXHostBitness.ohb32bit; } }
         /// <summary>The command bars of the window open now.</summary>
         public List<CommandBar> CommandBars { get; } = new List<CommandBar>();
@@ -208,8 +210,7 @@ namespace AddinExpress.MSO
 
         /// <summary>
         /// An inspector (or WordMail) window opens: Outlook raises InspectorAddCommandBars, then the
-        /// inspector's command bars are made as the components stand. Office 2007 and later show
-        /// the ribbon instead.
+        /// inspector's command bars are made as the components stand, where there is no ribbon.
         /// </summary>
         public void OpenWindow(object inspector, string folderName)
         {
@@ -221,7 +222,7 @@ namespace AddinExpress.MSO
                 }
             }
             CommandBars.Clear();
-            if (HostMajorVersion < 12)
+            if (!HasRibbon)
             {
                 CommandBars.AddRange(Components<ADXOlInspectorCommandBar>().Select(bar => new CommandBar(bar)));
             }

@@ -58,7 +58,7 @@ namespace OfficeHost
                 Show(module);
                 bool clicked = args[3] == "none";
                 ADXRibbonButton button = module.Components<ADXRibbonButton>().FirstOrDefault(b => b.Caption == "Send Encrypted");
-                if (args[3] == "ribbon" && module.HostMajorVersion >= 12 && button != null)
+                if (args[3] == "ribbon" && module.HasRibbon && button != null)
                 {
                     clicked = true;
                     module.ClickRibbon(new RibbonControl { Id = button.Id, Context = _outlook.Open });
@@ -119,7 +119,7 @@ namespace OfficeHost
         /// <summary>Prints the ribbon controls and command bars that the add-in shows.</summary>
         private static void Show(ADXAddinModule module)
         {
-            foreach (ADXRibbonTab tab in module.HostMajorVersion >= 12 ? module.Components<ADXRibbonTab>() : new ADXRibbonTab[0])
+            foreach (ADXRibbonTab tab in module.HasRibbon ? module.Components<ADXRibbonTab>() : new ADXRibbonTab[0])
             {
                 Console.WriteLine("Ribbon tab " + (tab.IdMso ?? tab.Id) + " \"" + tab.Caption + "\"");
                 foreach (ADXRibbonGroup group in tab.Controls.OfType<ADXRibbonGroup>())
