@@ -100,11 +100,12 @@ namespace OfficeHost
                     MAPINAMEID id = (MAPINAMEID)Marshal.PtrToStructure(names[i], typeof(MAPINAMEID));
                     KeyValuePair<Guid, string> name = new KeyValuePair<Guid, string>(
                         (Guid)Marshal.PtrToStructure(id.lpguid, typeof(Guid)), Marshal.PtrToStringUni(id.lpwstrName));
-                    if (!_names.Contains(name) && (ulFlags & MAPI_CREATE) != 0)
+                    int index = _names.IndexOf(name);
+                    if (index < 0 && (ulFlags & MAPI_CREATE) != 0)
                     {
                         _names.Add(name);
+                        index = _names.Count - 1;
                     }
-                    int index = _names.IndexOf(name);
                     result = index < 0 ? MAPI_W_ERRORS_RETURNED : result;
                     Marshal.WriteInt32(lppPropTags, 4 + 4 * i, index < 0 ? (int)PT_ERROR : (0x8000 + index) << 16);
                 }
@@ -143,8 +144,10 @@ namespace OfficeHost
         public IEnumerable<string> InternetHeaders()
         {
             return from prop in _saved
-                   where prop.Key >= 0x8000 && prop.Value is string && _names[(int)prop.Key - 0x8000].Key == PS_INTERNET_HEADERS
-                   select _names[(int)prop.Key - 0x8000].Value + ": " + prop.Value;
+                   where prop.Key >= 0x8000 && prop.Value is string
+                   let name = _names[(int)prop.Key - 0x8000]
+                   where name.Key == PS_INTERNET_HEADERS
+                   select name.Value + ": " + prop.Value;
         }
 
         public int GetLastError(int hResult, uint ulFlags, out IntPtr lppMAPIError) { lppMAPIError = IntPtr.Zero; return E_NOTIMPL; }
