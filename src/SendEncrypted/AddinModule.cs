@@ -266,7 +266,6 @@ namespace SendEncrypted
                         if (iOLEWindow != null)
                         {
                             iOLEWindow.GetWindow(out hWnd);
-                            Marshal.ReleaseComObject(iOLEWindow);
                         }
 
                         //check from the user
@@ -303,6 +302,7 @@ namespace SendEncrypted
                 LogThis.Log.LogThis(ex.ToString(), LogThis.eloglevel.error);
                 StackTrace stackTrace = new StackTrace(ex);
                 LogThis.Log.LogThis(stackTrace.ToString(), LogThis.eloglevel.error);
+                MessageBox.Show("An error occurred and your message can not be sent securely.", "Send Encrypted Error", MessageBoxButtons.OK);
             }
             finally
             {
@@ -358,7 +358,6 @@ namespace SendEncrypted
                             if (iOLEWindow != null)
                             {
                                 iOLEWindow.GetWindow(out hWnd);
-                                Marshal.ReleaseComObject(iOLEWindow);
                             }
                         }
                         else
@@ -392,10 +391,14 @@ namespace SendEncrypted
             catch (System.Runtime.InteropServices.COMException cex)
             {
                 // Distribution-list errors carry a message the user can act on, so that text is
-                // shown as is. Other COM errors are only logged.
+                // shown as is. Other COM errors get the general message.
                 if (cex.Message.Contains("distribution list"))
                 {
                     MessageBox.Show(cex.Message, "Send Encrypted Error", MessageBoxButtons.OK);
+                }
+                else
+                {
+                    MessageBox.Show("An error occurred and your message can not be sent securely.", "Send Encrypted Error", MessageBoxButtons.OK);
                 }
                 LogThis.Log.LogThis(cex, LogThis.eloglevel.error);
             }
@@ -408,8 +411,8 @@ namespace SendEncrypted
             finally
             {
                 // var and ActiveInspector are the same runtime callable wrapper seen through two
-                // references. Each release lowers its count.
-                if (var != null)
+                // references, so it is released once; var only when it is not an Inspector.
+                if (var != null && ActiveInspector == null)
                 {
                     Marshal.ReleaseComObject(var);
                 }
@@ -426,8 +429,8 @@ namespace SendEncrypted
 
 		/// <summary>
 		/// Stamps a string property on the MAPI object behind an Outlook item. If the object does
-		/// not expose IMAPIProp, or any MAPI step fails, the item is left unchanged and no error is
-		/// raised.
+		/// not expose IMAPIProp, or any MAPI step fails, an exception is raised, so the item is not
+		/// sent without the header.
 		/// </summary>
 		private void SetHeader(object itemObj, string headerName, string _value)
 		{
@@ -441,6 +444,7 @@ namespace SendEncrypted
 			IntPtr lpProblems = System.IntPtr.Zero;
 			SPropValue prop = new SPropValue();
 			MAPINAMEID pMN = new MAPINAMEID();
+			bool saved = false;
 
 			iMAPIProp = itemObj as IMAPIProp;
 			if (iMAPIProp != null)
@@ -488,12 +492,13 @@ namespace SendEncrypted
 							prop.Value = lpValue.ToInt64(); 
 
 							Marshal.StructureToPtr(prop, lpPropArray, false);
-							if (iMAPIProp.SetProps(1, lpPropArray, out lpProblems) == 0)
+							// A problem array means the one property was not written.
+							if (iMAPIProp.SetProps(1, lpPropArray, out lpProblems) == 0 && lpProblems == System.IntPtr.Zero)
 							{
 								// The header only lands on the item once the changes are saved.
 								// KEEP_OPEN_READWRITE keeps the object open, so the Send that
 								// follows can still use it.
-								iMAPIProp.SaveChanges(MAPI.KEEP_OPEN_READWRITE);
+								saved = iMAPIProp.SaveChanges(MAPI.KEEP_OPEN_READWRITE) == 0;
 							}
 						}
 					}
@@ -506,7 +511,7 @@ namespace SendEncrypted
 					}
 					if (lpPropArray != System.IntPtr.Zero)
 					{
-						Marshal.DestroyStructure(lpPropArray, typeof(SPropValue));
+						Marshal.FreeHGlobal(lpPropArray);
 					}
 					if (lppPropTags != System.IntPtr.Zero)
 					{
@@ -514,9 +519,13 @@ namespace SendEncrypted
 						// than Marshal, using the host bitness recorded at start-up.
 						MAPI.MAPIFreeBuffer(lppPropTags, _hBitness);
 					}
+					if (lpProblems != System.IntPtr.Zero)
+					{
+						MAPI.MAPIFreeBuffer(lpProblems, _hBitness);
+					}
 					if (szProp != System.IntPtr.Zero) 
 					{
-						Marshal.DestroyStructure(szProp, typeof(System.Guid));
+						Marshal.FreeHGlobal(szProp);
 					}
 					if (lpName != System.IntPtr.Zero)
 					{
@@ -524,9 +533,13 @@ namespace SendEncrypted
 					}
 					if (lpNameId != System.IntPtr.Zero)
 					{
-						Marshal.DestroyStructure(lpNameId, typeof(MAPINAMEID));
+						Marshal.FreeHGlobal(lpNameId);
 					}
 				}
+			}
+			if (!saved)
+			{
+				throw new System.InvalidOperationException("The " + headerName + " header could not be set.");
 			}
 		}
 

@@ -44,9 +44,10 @@ namespace SendEncrypted
             try
             {
                 XmlSerializer ser = new XmlSerializer(typeof(Configuration));
-                StreamReader reader = File.OpenText(file);
-                c = (Configuration)ser.Deserialize(reader);
-                reader.Close();
+                using (StreamReader reader = File.OpenText(file))
+                {
+                    c = (Configuration)ser.Deserialize(reader);
+                }
             }
             catch (Exception ex)
             {

@@ -52,7 +52,7 @@ namespace OfficeHost
         public string To { get; private set; }
         public string Subject { get; private set; }
         public string Body { get; private set; }
-        public bool Sent { get; set; }
+        public bool Sent { get { return _message.Submitted; } set { _message.Submitted = value; } }
         public List<string> Headers { get; private set; }
         public object MAPIOBJECT { get { return _message; } }
 
@@ -80,6 +80,7 @@ namespace OfficeHost
     {
         private const int E_NOTIMPL = unchecked((int)0x80004001);
         private const int MAPI_W_ERRORS_RETURNED = 0x00040380;
+        private const int MAPI_E_NO_ACCESS = unchecked((int)0x80070005);
         private const uint MAPI_CREATE = 0x02;
         private const uint PT_ERROR = 0x000A;
         private static readonly Guid PS_INTERNET_HEADERS = new Guid("00020386-0000-0000-C000-000000000046");
@@ -87,6 +88,9 @@ namespace OfficeHost
         private readonly List<KeyValuePair<Guid, string>> _names = new List<KeyValuePair<Guid, string>>();
         private readonly Dictionary<uint, object> _changed = new Dictionary<uint, object>();
         private readonly Dictionary<uint, object> _saved = new Dictionary<uint, object>();
+
+        /// <summary>Once sent, the message can no longer be changed.</summary>
+        public bool Submitted { get; set; }
 
         public unsafe int GetIDsFromNames(uint cPropNames, ref IntPtr lppPropNames, uint ulFlags, out IntPtr lppPropTags)
         {
@@ -116,6 +120,10 @@ namespace OfficeHost
         public int SetProps(uint cValues, IntPtr lpPropArray, out IntPtr lppProblems)
         {
             lppProblems = IntPtr.Zero;
+            if (Submitted)
+            {
+                return MAPI_E_NO_ACCESS;
+            }
             for (int i = 0; i < cValues; i++)
             {
                 SPropValue prop = (SPropValue)Marshal.PtrToStructure(lpPropArray + i * Marshal.SizeOf(typeof(SPropValue)), typeof(SPropValue));

@@ -137,8 +137,8 @@ public class OfficeHostTests
 
     [Theory]
     [InlineData("Sales Team", "Send Encrypted Error", "The distribution list Sales Team could not be expanded.")]
-    [InlineData("", null, "Outlook does not recognize one or more names.")]
-    public void ToolbarSendErrorsAreShownOrLoggedAndNothingIsSent(string to, string box, string logged)
+    [InlineData("", "Send Encrypted Error", "Outlook does not recognize one or more names.")]
+    public void ToolbarSendErrorsAreShownAndLoggedAndNothingIsSent(string to, string box, string logged)
     {
         string output = Send("y", "outlook", "11.0", "html", "Standard", to);
 
@@ -155,5 +155,14 @@ public class OfficeHostTests
         Assert.Contains(Header, output);
         Assert.Null(_shown);
         Assert.True(output.IndexOf("Running the message loop") < output.IndexOf(Prompt));
+    }
+
+    [Fact]
+    public void WordMailSendEncryptedSendsNothingWhenTheHeaderCannotBeSet()
+    {
+        string output = Send("y", "word", "11.0", "word", "SendEncrypted", sent: "--sent");
+
+        Assert.Equal("Send Encrypted Error", _shown);
+        Assert.Contains("0 message(s) sent", output);
     }
 }
