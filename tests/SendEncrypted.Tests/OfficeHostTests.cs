@@ -136,13 +136,13 @@ public class OfficeHostTests
     }
 
     [Theory]
-    [InlineData("Sales Team", "Send Encrypted Error", "The distribution list Sales Team could not be expanded.")]
-    [InlineData("", "Send Encrypted Error", "Outlook does not recognize one or more names.")]
-    public void ToolbarSendErrorsAreShownAndLoggedAndNothingIsSent(string to, string box, string logged)
+    [InlineData("Sales Team", "The distribution list Sales Team could not be expanded.")]
+    [InlineData("", "Outlook does not recognize one or more names.")]
+    public void ToolbarSendErrorsAreShownAndLoggedAndNothingIsSent(string to, string logged)
     {
         string output = Send("y", "outlook", "11.0", "html", "Standard", to);
 
-        Assert.Equal(box, _shown);
+        Assert.Equal("Send Encrypted Error", _shown);
         Assert.Contains(logged, File.ReadAllText(LogFile));
         Assert.Contains("0 message(s) sent", output);
     }
