@@ -25,7 +25,7 @@ namespace SendEncrypted
 	public class AddinModule : ADXAddinModule
 	{
         
-        const string MagicGuid = "{00020386-0000-0000-C000-000000000046}";
+        const string PS_INTERNET_HEADERS = "{00020386-0000-0000-C000-000000000046}";
         const string XHeaderString = "X-TORTELIO-Encrypt";
         const string ConfigFile = "SendEncrypted.config";
         public const int WM_USER = 0x400;
@@ -35,7 +35,7 @@ namespace SendEncrypted
         private ADXRibbonButton _adxRibbonButton1;
         private System.Windows.Forms.ImageList _imageList1;
         private ADXCommandBarButton _adxCommandBarButton1;
-        private bool _hBitness = false;
+        private bool _is64BitHost = false;
         private string _configPath;
         private ADXOlInspectorCommandBar adxOlInspectorCommandBar1;
         private ADXOutlookAppEvents adxOutlookEvents;
@@ -331,13 +331,13 @@ namespace SendEncrypted
         {
             Inspector ActiveInspector = null;
             MailItem Mail = null;
-            object var = null;
+            object inspectorObj = null;
 
             try
             {
                 LogThis.Log.LogThis("Getting Inspector Window", LogThis.eloglevel.info);
-                var = OutlookApp.ActiveInspector();
-                ActiveInspector = var as Inspector;
+                inspectorObj = OutlookApp.ActiveInspector();
+                ActiveInspector = inspectorObj as Inspector;
 
                 if (ActiveInspector != null)
                 {
@@ -410,11 +410,12 @@ namespace SendEncrypted
             }
             finally
             {
-                // var and ActiveInspector are the same runtime callable wrapper seen through two
-                // references, so it is released once; var only when it is not an Inspector.
-                if (var != null && ActiveInspector == null)
+                // inspectorObj and ActiveInspector are the same runtime callable wrapper seen
+                // through two references, so it is released once; inspectorObj only when it is
+                // not an Inspector.
+                if (inspectorObj != null && ActiveInspector == null)
                 {
-                    Marshal.ReleaseComObject(var);
+                    Marshal.ReleaseComObject(inspectorObj);
                 }
                 if (Mail != null)
                 {
@@ -432,11 +433,11 @@ namespace SendEncrypted
 		/// not expose IMAPIProp, or any MAPI step fails, an exception is raised, so the item is not
 		/// sent without the header.
 		/// </summary>
-		private void SetHeader(object itemObj, string headerName, string _value)
+		private void SetHeader(object itemObj, string headerName, string headerValue)
 		{
 			IMAPIProp iMAPIProp = null;
 			IntPtr lpNameId = System.IntPtr.Zero;
-			IntPtr szProp  = System.IntPtr.Zero;
+			IntPtr lpGuid  = System.IntPtr.Zero;
 			IntPtr lpName = System.IntPtr.Zero;
 			IntPtr lppPropTags = System.IntPtr.Zero;
 			IntPtr lpPropArray = System.IntPtr.Zero;
@@ -453,13 +454,13 @@ namespace SendEncrypted
 				{
 					// The header is written as a named string property under this property set.
 					// Its name is the header text itself.
-					System.Guid knownID = new System.Guid(MagicGuid);
+					System.Guid propSetGuid = new System.Guid(PS_INTERNET_HEADERS);
 					// MAPI reads the MAPINAMEID, the GUID and the name through raw pointers, so
 					// all three live in unmanaged memory until the call returns.
 					lpNameId = Marshal.AllocHGlobal(Marshal.SizeOf(pMN));
-					szProp = Marshal.AllocHGlobal(Marshal.SizeOf(knownID));                    
-					Marshal.StructureToPtr(knownID, szProp, false);
-					pMN.lpguid = szProp;
+					lpGuid = Marshal.AllocHGlobal(Marshal.SizeOf(propSetGuid));                    
+					Marshal.StructureToPtr(propSetGuid, lpGuid, false);
+					pMN.lpguid = lpGuid;
 					pMN.ulKind = MAPI.MNID_STRING;
 					lpName = Marshal.StringToHGlobalUni(headerName);
 					pMN.lpwstrName = lpName;
@@ -488,7 +489,7 @@ namespace SendEncrypted
 
 							prop.ulPropTag = cVal;
 							prop.dwAlignPad = 0;
-							lpValue = Marshal.StringToHGlobalAnsi(_value);
+							lpValue = Marshal.StringToHGlobalAnsi(headerValue);
 							prop.Value = lpValue.ToInt64(); 
 
 							Marshal.StructureToPtr(prop, lpPropArray, false);
@@ -517,15 +518,15 @@ namespace SendEncrypted
 					{
 						// This buffer was allocated by MAPI, so it is freed through MAPI rather
 						// than Marshal, using the host bitness recorded at start-up.
-						MAPI.MAPIFreeBuffer(lppPropTags, _hBitness);
+						MAPI.MAPIFreeBuffer(lppPropTags, _is64BitHost);
 					}
 					if (lpProblems != System.IntPtr.Zero)
 					{
-						MAPI.MAPIFreeBuffer(lpProblems, _hBitness);
+						MAPI.MAPIFreeBuffer(lpProblems, _is64BitHost);
 					}
-					if (szProp != System.IntPtr.Zero) 
+					if (lpGuid != System.IntPtr.Zero) 
 					{
-						Marshal.FreeHGlobal(szProp);
+						Marshal.FreeHGlobal(lpGuid);
 					}
 					if (lpName != System.IntPtr.Zero)
 					{
@@ -572,7 +573,7 @@ namespace SendEncrypted
 
 			if (HostBitness == ADXHostBitness.ohb64bit)
 			{
-				_hBitness = true;
+				_is64BitHost = true;
                 LogThis.Log.LogThis("Outlook x64", LogThis.eloglevel.info);
 			}
 
@@ -589,8 +590,8 @@ namespace SendEncrypted
 			string buttonString = resourceManager.GetString("ButtonLabel");
 			_adxCommandBarButton1.Caption = buttonString;
 			_adxRibbonButton1.Caption = buttonString;
-			string riboongGroupString = resourceManager.GetString("RibbonGroupLabel");
-			_adxRibbonGroup1.Caption = riboongGroupString;
+			string ribbonGroupString = resourceManager.GetString("RibbonGroupLabel");
+			_adxRibbonGroup1.Caption = ribbonGroupString;
 			Bitmap button16 = resourceManager.GetObject("send_button_16") as Bitmap;
 			Bitmap button32 = resourceManager.GetObject("send_button_32") as Bitmap;
 			// The 32-pixel bitmap goes to the ribbon list and the 16-pixel bitmap to the
@@ -615,13 +616,13 @@ namespace SendEncrypted
 			//Clean Up Registry from the legacy issue
 			if (this.HostMajorVersion == 11)
 			{
-				using (RegistryKey adxProgIDAppPath = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\Outlook\Addins\" + this.GetProgID(), true))
+				using (RegistryKey addinKey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\Outlook\Addins\" + this.GetProgID(), true))
 				{
-					if (adxProgIDAppPath != null)
+					if (addinKey != null)
 					{
 						try
 						{
-							adxProgIDAppPath.DeleteSubKeyTree("CommandBars");
+							addinKey.DeleteSubKeyTree("CommandBars");
 						}
 						catch (System.Exception ex)
 						{
@@ -630,7 +631,7 @@ namespace SendEncrypted
 						}
 						try
 						{
-							adxProgIDAppPath.DeleteSubKeyTree("Controls");
+							addinKey.DeleteSubKeyTree("Controls");
 						}
 						catch (System.Exception ex)
 						{
