@@ -308,11 +308,11 @@ namespace SendEncrypted
             {
                 if (Mail != null)
                 {
-                    Marshal.ReleaseComObject(Mail as object);
+                    Marshal.ReleaseComObject(Mail);
                 }
                 if (ActiveInspector != null)
                 {
-                    Marshal.ReleaseComObject(ActiveInspector as object);
+                    Marshal.ReleaseComObject(ActiveInspector);
                 }
             }            
         }
@@ -419,11 +419,11 @@ namespace SendEncrypted
                 }
                 if (Mail != null)
                 {
-                    Marshal.ReleaseComObject(Mail as object);
+                    Marshal.ReleaseComObject(Mail);
                 }
                 if (ActiveInspector != null)
                 {
-                    Marshal.ReleaseComObject(ActiveInspector as object);
+                    Marshal.ReleaseComObject(ActiveInspector);
                 }
             }
         }
@@ -469,7 +469,7 @@ namespace SendEncrypted
 					// Flag 0x02 asks MAPI to create the name mapping if the message store does not
 					// have one yet. Zero means success, and only then is a tag array available to
 					// read and free.
-					if (iMAPIProp.GetIDsFromNames(1, ref lpNameId, (uint)0x02, out lppPropTags) ==0)
+					if (iMAPIProp.GetIDsFromNames(1, ref lpNameId, 0x02, out lppPropTags) ==0)
 					{
 						// Only one name was requested, so anything other than one returned tag
 						// means nothing is written.
@@ -478,16 +478,16 @@ namespace SendEncrypted
 						{
 							// The tag array is a 32-bit count followed by the tags, so the single
 							// tag we asked for starts at byte offset 4.
-							uint cVal = (uint)Marshal.ReadInt32(new IntPtr(lppPropTags.ToInt64()+4));
+							uint propTag = (uint)Marshal.ReadInt32(new IntPtr(lppPropTags.ToInt64()+4));
 							// The returned tag carries the named property's ID in its high 16
 							// bits; keep those and replace the type with PT_STRING8, e.g.
 							// 0x8001001F becomes 0x8001001E, so the ANSI value below matches the
 							// tag's type.
-							cVal = (cVal & 0xFFFF0000) | (uint)MAPI.PT_STRING8;
+							propTag = (propTag & 0xFFFF0000) | MAPI.PT_STRING8;
                         
 							lpPropArray = Marshal.AllocHGlobal(Marshal.SizeOf(prop));
 
-							prop.ulPropTag = cVal;
+							prop.ulPropTag = propTag;
 							prop.dwAlignPad = 0;
 							lpValue = Marshal.StringToHGlobalAnsi(headerValue);
 							prop.Value = lpValue.ToInt64(); 
@@ -590,8 +590,7 @@ namespace SendEncrypted
 			string buttonString = resourceManager.GetString("ButtonLabel");
 			_adxCommandBarButton1.Caption = buttonString;
 			_adxRibbonButton1.Caption = buttonString;
-			string ribbonGroupString = resourceManager.GetString("RibbonGroupLabel");
-			_adxRibbonGroup1.Caption = ribbonGroupString;
+			_adxRibbonGroup1.Caption = resourceManager.GetString("RibbonGroupLabel");
 			Bitmap button16 = resourceManager.GetObject("send_button_16") as Bitmap;
 			Bitmap button32 = resourceManager.GetObject("send_button_32") as Bitmap;
 			// The 32-pixel bitmap goes to the ribbon list and the 16-pixel bitmap to the

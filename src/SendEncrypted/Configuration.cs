@@ -8,8 +8,7 @@ using System.Xml.Serialization;
 
 namespace SendEncrypted
 {
-    [
-        Serializable()]
+    [Serializable]
     public class Configuration
     {
         /// <summary>
@@ -35,7 +34,7 @@ namespace SendEncrypted
             StreamWriter writer = File.CreateText(file);
             ser.Serialize(writer, c);
             writer.Flush();
-            writer.Close(); ;
+            writer.Close();
         }
 
         public static Configuration Deserialize(string file)
