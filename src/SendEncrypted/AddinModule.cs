@@ -581,7 +581,7 @@ namespace SendEncrypted
 			// loop. Only Word subscribes to it.
 			if (this.HostType == ADXOfficeHostApp.ohaWord)
 			{
-				this.OnSendMessage += ADXWrapper_OnSendMessage;
+				this.OnSendMessage += AddinModule_OnSendMessage;
 			}
 
 			Assembly resourceLibAssembly = Assembly.LoadFrom(AssemblyDirectory + @"\ResourceLibrary.dll");
@@ -745,7 +745,7 @@ namespace SendEncrypted
             this.SendMessage(SENDENCRYPTEDMESSAGE, System.IntPtr.Zero, System.IntPtr.Zero);
         }
 
-        private void ADXWrapper_OnSendMessage(object sender, ADXSendMessageEventArgs e)
+        private void AddinModule_OnSendMessage(object sender, ADXSendMessageEventArgs e)
         {
             // Other messages through the same channel are ignored.
             if (e.Message == SENDENCRYPTEDMESSAGE)
