@@ -27,6 +27,7 @@ namespace SendEncrypted
         
         const string PS_INTERNET_HEADERS = "{00020386-0000-0000-C000-000000000046}";
         const string XHeaderString = "X-TORTELIO-Encrypt";
+        const string SendErrorText = "An error occurred and your message can not be sent securely.";
         const string ConfigFile = "SendEncrypted.config";
         public const int WM_USER = 0x400;
         private const int SENDENCRYPTEDMESSAGE = WM_USER + 1;
@@ -302,7 +303,7 @@ namespace SendEncrypted
                 LogThis.Log.LogThis(ex.ToString(), LogThis.eloglevel.error);
                 StackTrace stackTrace = new StackTrace(ex);
                 LogThis.Log.LogThis(stackTrace.ToString(), LogThis.eloglevel.error);
-                MessageBox.Show("An error occurred and your message can not be sent securely.", "Send Encrypted Error", MessageBoxButtons.OK);
+                MessageBox.Show(SendErrorText, "Send Encrypted Error", MessageBoxButtons.OK);
             }
             finally
             {
@@ -398,7 +399,7 @@ namespace SendEncrypted
                 }
                 else
                 {
-                    MessageBox.Show("An error occurred and your message can not be sent securely.", "Send Encrypted Error", MessageBoxButtons.OK);
+                    MessageBox.Show(SendErrorText, "Send Encrypted Error", MessageBoxButtons.OK);
                 }
                 LogThis.Log.LogThis(cex, LogThis.eloglevel.error);
             }
@@ -406,7 +407,7 @@ namespace SendEncrypted
             {
                 LogThis.Log.LogThis("Exception: Toolbar button", LogThis.eloglevel.error);
                 LogThis.Log.LogThis(ex, LogThis.eloglevel.error);
-                MessageBox.Show("An error occurred and your message can not be sent securely.", "Send Encrypted Error", MessageBoxButtons.OK);
+                MessageBox.Show(SendErrorText, "Send Encrypted Error", MessageBoxButtons.OK);
             }
             finally
             {
